@@ -63,6 +63,7 @@ namespace MessagingService
         [DllImport("MSGUtil.dll")]
         public static extern bool saveSentSMS(string messageBody, string dest, string destName);
         
+        [StructLayout(LayoutKind.Sequential)]
         public class SMSMessage
         {
             public IntPtr sender;
@@ -291,7 +292,7 @@ namespace MessagingService
                 this.SendData("<br/>" + httpserv.HtmlPage.HtmlEncode(subject).Replace("\r\n", "<br/>"));
                 this.SendData("</div>");
 
-                messages = new IntPtr(messages.ToInt32() + 4);
+                messages = new IntPtr(messages.ToInt64() + IntPtr.Size);
             }
             this.SendData("</div>");
 

@@ -65,7 +65,17 @@ namespace httpserv
             while (true)
             {
                 Socket client = listener.AcceptSocket();
-                ThreadPool.QueueUserWorkItem(delegate { Handle(client); });
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    try
+                    {
+                        Handle(client);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine(e);
+                    }
+                });
             }
         }
 

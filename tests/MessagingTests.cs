@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -57,5 +58,62 @@ public class MessagingTests
         Assert.Contains("AlphaImageLoader(src='/img/messaging.png'", page);
         Assert.DoesNotContain("<img", page);
         Assert.Contains("<img src=\"/img/messaging.png\"", SignedIn("/messaging/?page=newmessage", ie6 + "UA-pixels: 240x320\r\n"));
+    }
+
+    static void Inbox(params int[] secondsAgo)
+    {
+        File.WriteAllLines("inbox.txt", secondsAgo.Select((s, i) => "+" + i + "\t" + DateTime.UtcNow.AddSeconds(-s).ToString("yyyy-MM-dd HH:mm:ss") + "\t" + i % 2 + "\tText " + i));
+    }
+
+    [Fact]
+    public void InboxPaging()
+    {
+        Inbox(Enumerable.Repeat(10, 12).ToArray());
+        string page1 = SignedIn("/messaging/");
+        Assert.Contains("Inbox (12 messages)", page1);
+        Assert.Contains("<div class=\"unreadMsg\"><span class=\"msgDesc\">From :</span> +0<", page1);
+        Assert.Contains("<div class=\"readMsg\"><span class=\"msgDesc\">From :</span> +9<", page1);
+        Assert.DoesNotContain("+10<", page1);
+        Assert.Contains("Previous - <span style=\"background-color:#FFDDAA;\">1</span> - <a href=\"?page=2\">2</a> - <a href=\"?page=2\">Next</a>", page1);
+        string page2 = SignedIn("/messaging/?page=2");
+        Assert.Contains("+11<", page2);
+        Assert.DoesNotContain("+9<", page2);
+        Assert.Contains("<a href=\"?page=1\">Previous</a> - <a href=\"?page=1\">1</a> - <span style=\"background-color:#FFDDAA;\">2</span> - Next", page2);
+        Assert.Equal(page1, SignedIn("/messaging/?page=0"));
+        File.Delete("inbox.txt");
+        Assert.Contains("There is no message in the inbox.", SignedIn("/messaging/"));
+    }
+
+    [Fact]
+    public void HowLongAgo()
+    {
+        Inbox(10, 600, 3700, 7300, 200000, 900000);
+        string page = SignedIn("/messaging/");
+        foreach (string ago in new[] { "a few seconds ago", "10 minutes ago", "1 hour ago", "2 hours ago", "2 days ago", "more than a week ago" })
+        {
+            Assert.Contains("(" + ago + ")", page);
+        }
+    }
+
+    [Fact]
+    public void SendSavesToSentFolder()
+    {
+        File.WriteAllText("contacts.txt", "Ann\t+111\n");
+        File.Delete("outbox.txt");
+        File.Delete("sent.txt");
+        string page = SignedIn("/messaging/", "", "recipient=%2B111&recipientName=Ann&smsbody=H%C3%A9llo&RequestDeliveryReport=chk");
+        Assert.Contains("<div class=\"success\"><span style=\"font-weight:bold;\">Message sent :</span><br/> H&#233;llo<br/><br/>To : +111<br/>A delivery report was requested.</div>", page);
+        Assert.DoesNotContain("delivery report was requested", SignedIn("/messaging/", "", "recipient=%2B111&recipientName=Zed&smsbody=Hi"));
+        Assert.Equal("+111\t1\tH\u00e9llo\n+111\t0\tHi\n", File.ReadAllText("outbox.txt"));
+        Assert.Equal("+111\tAnn\tH\u00e9llo\n+111\t+111\tHi\n", File.ReadAllText("sent.txt"));
+    }
+
+    [Fact]
+    public void EmptyRecipientIsNotSent()
+    {
+        File.Delete("sent.txt");
+        string page = SignedIn("/messaging/", "", "recipient=&smsbody=Hi");
+        Assert.Contains("<div class=\"error\"><span style=\"font-weight:bold;color:red;\">Message not sent :</span>", page);
+        Assert.False(File.Exists("sent.txt"));
     }
 }
