@@ -1,10 +1,11 @@
 // Stand-in for the phone's web server that loads the messaging service (namespace httpserv): a plain
 // HTTP server on the loopback address, one request per connection, with the sign-in at /authent/,
-// the pages' English texts (lang.txt) and the pages' own files (www/).
+// the pages' English texts (lang.txt) and the pages' own files (www/, blank placeholder images).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -49,6 +50,9 @@ namespace httpserv
         private TcpListener listener;
         private string servicePath;
         private Type serviceType;
+        private static string www = Path.Combine(AppContext.BaseDirectory, "www");
+        private static string[] files = Directory.GetFiles(www, "*", SearchOption.AllDirectories).Select(f => f.Substring(www.Length)).ToArray();
+        private static Dictionary<string, string> types = new Dictionary<string, string> { { ".css", "text/css" }, { ".js", "text/javascript" }, { ".png", "image/png" } };
 
         public HttpServer(int port, string servicePath, Type serviceType)
         {
@@ -94,6 +98,10 @@ namespace httpserv
                 {
                     string sid = sessions.createSession(Utils.ClientIP.getClientIP(client));
                     Reply(client, "302 Found", "Set-Cookie: SID=" + sid + "; Path=/\r\nLocation: /messaging/\r\n", new byte[0]);
+                }
+                else if (files.Contains(req.Path))
+                {
+                    Reply(client, "200 OK", "Content-Type: " + types[Path.GetExtension(req.Path)] + "\r\n", File.ReadAllBytes(www + req.Path));
                 }
                 else
                 {
