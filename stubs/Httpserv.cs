@@ -111,7 +111,7 @@ namespace httpserv
             }
         }
 
-        private static void Reply(Socket client, string status, string headers, byte[] body)
+        internal static void Reply(Socket client, string status, string headers, byte[] body)
         {
             client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\n" + headers + "Connection: close\r\n\r\n"));
             client.Send(body);
@@ -260,7 +260,7 @@ namespace httpserv.Responses
 
         public void SendResponseHeaders()
         {
-            SendData("HTTP/1.0 200 OK\r\nContent-Type: text/html; charset=" + encoding + "\r\nConnection: close\r\n\r\n");
+            HttpServer.Reply(request.client, "200 OK", "Content-Type: text/html; charset=" + encoding + "\r\n", new byte[0]);
         }
 
         public void SendData(string data)
@@ -286,7 +286,7 @@ namespace httpserv.Responses
 
         public override bool Send()
         {
-            SendData("HTTP/1.0 302 Found\r\nLocation: " + newLocation + "\r\nConnection: close\r\n\r\n");
+            HttpServer.Reply(request.client, "302 Found", "Location: " + newLocation + "\r\n", new byte[0]);
             return true;
         }
     }
