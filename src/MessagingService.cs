@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.WindowsMobile.PocketOutlook;
 
 using httpserv;
@@ -50,6 +52,7 @@ namespace MessagingService
             }
 
             MessagingResponse msgResp = new MessagingResponse(Request);
+            msgResp.sessionID = sessionID;
             this.sendResponse(msgResp);
             return true;
         }
@@ -94,6 +97,17 @@ namespace MessagingService
 
         List<httpserv.HtmlPage.MenuItem> menu = new List<httpserv.HtmlPage.MenuItem>();
         private bool isDesktopIE6;
+        private static byte[] tokenKey = RandomNumberGenerator.GetBytes(32);
+        public string sessionID;
+
+        private string formToken
+        {
+            get
+            {
+                // Anti-forgery token of the form: tied to the session, unknown to other sites
+                return Convert.ToHexString(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes(sessionID)));
+            }
+        }
 
         public MessagingResponse(httpserv.HttpRequest req) : base(req)
         {
@@ -111,7 +125,7 @@ namespace MessagingService
         {
             SendResponseHeaders();
 
-            OutlookSession myTaskSession = new OutlookSession();
+            using OutlookSession myTaskSession = new OutlookSession();
 
             //Display HTML page
             string title = httpserv.HtmlPage.HtmlEncode(httpserv.Languages.getText("textmessaging"));
@@ -142,7 +156,7 @@ namespace MessagingService
             this.SendData("<div style=\"margin:5px 5px 5px 5px;\">");
 
             string body = request.AllParams["smsbody"];
-            if (body != null)
+            if (body != null && request.Method == "POST" && request.AllParams["token"] == formToken)
             {
                 string recipient = request.AllParams["recipient"];
 
@@ -267,7 +281,7 @@ namespace MessagingService
                 
                 string dateInterval = "";
                 TimeSpan dateDelta = DateTime.Now - sms.dateReceived;
-                if (dateDelta < TimeSpan.FromSeconds(360))
+                if (dateDelta < TimeSpan.FromSeconds(60))
                 {
                     dateInterval = "(" + httpserv.Languages.getText("afewsecondsago") + ")";
                 }
@@ -357,6 +371,7 @@ namespace MessagingService
             this.SendData("<p>" + httpserv.Languages.getText("contactsnote") + "</p>");
             this.SendData("</div>");
             this.SendData("<br/><form method=\"post\" action=\"\">");
+            this.SendData("<input type=\"hidden\" name=\"token\" value=\"" + formToken + "\"/>");
             this.SendData("<br/><h3>" + httpserv.Languages.getText("msgto") + " :</h3>");
             this.SendData("<input type=\"text\" id=\"recipient\" name=\"recipient\" value=\"\"/>");
             this.SendData("<input type=\"hidden\" id=\"recipientName\" name=\"recipientName\" value=\"\"/>");

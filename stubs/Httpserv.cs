@@ -122,6 +122,7 @@ namespace httpserv
     {
         public HttpServer ServerInstance;
         public Socket client;
+        public string Method;
         public string Path;
         public int ContentLength;
         public string SUserAgent;
@@ -142,6 +143,7 @@ namespace httpserv
                 head.Append((char)b);
             }
             string[] lines = head.ToString().Split("\r\n");
+            Method = lines[0].Split(' ')[0];
             string url = (lines[0] + " /").Split(' ')[1];
             int q = url.IndexOf('?');
             Path = q < 0 ? url : url.Substring(0, q);

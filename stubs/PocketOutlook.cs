@@ -7,10 +7,14 @@ using System.IO;
 
 namespace Microsoft.WindowsMobile.PocketOutlook
 {
-    public class OutlookSession
+    public class OutlookSession : IDisposable
     {
         public SmsAccount SmsAccount = new SmsAccount();
         public ContactFolder Contacts = new ContactFolder();
+
+        public void Dispose()
+        {
+        }
     }
 
     public class SmsAccount

@@ -23,11 +23,18 @@ public class MessagingTests
         }
     }
 
-    static string SignedIn(string path, string headers = "", string body = "")
+    static string SignedIn(string path, string headers = "", string body = "", bool token = true)
     {
         string authent = Http("/authent/");
         int start = authent.IndexOf("SID=") + 4;
-        return Http(path, "Cookie: SID=" + authent.Substring(start, authent.IndexOf(';', start) - start) + "\r\n" + headers, body);
+        headers = "Cookie: SID=" + authent.Substring(start, authent.IndexOf(';', start) - start) + "\r\n" + headers;
+        if (body != "" && token)
+        {
+            string form = Http("/messaging/?page=newmessage", headers);
+            start = form.IndexOf("name=\"token\" value=\"") + 20;
+            body += "&token=" + form.Substring(start, form.IndexOf('"', start) - start);
+        }
+        return Http(path, headers, body);
     }
 
     [Fact]
@@ -101,6 +108,9 @@ public class MessagingTests
         File.WriteAllText("contacts.txt", "Ann\t+111\n");
         File.Delete("outbox.txt");
         File.Delete("sent.txt");
+        // Forged: a link from another site, and a post without the form's token
+        SignedIn("/messaging/?recipient=%2B111&smsbody=Forged");
+        SignedIn("/messaging/", "", "recipient=%2B111&smsbody=Forged", false);
         string page = SignedIn("/messaging/", "", "recipient=%2B111&recipientName=Ann&smsbody=H%C3%A9llo&RequestDeliveryReport=chk");
         Assert.Contains("<div class=\"success\"><span style=\"font-weight:bold;\">Message sent :</span><br/> H&#233;llo<br/><br/>To : +111<br/>A delivery report was requested.</div>", page);
         Assert.DoesNotContain("delivery report was requested", SignedIn("/messaging/", "", "recipient=%2B111&recipientName=Zed&smsbody=Hi"));
