@@ -86,11 +86,10 @@ namespace MessagingService
                 get
                 {
                     // Convert DateTime struct from UTC to local time
-                    DateTime dateLocalTime1 = new DateTime(wYear, wMonth, wDay, wHour, wMinute, wSecond);
+                    DateTime dateUTC = new DateTime(wYear, wMonth, wDay, wHour, wMinute, wSecond);
 
                     TimeSpan tsDiff = DateTime.UtcNow - DateTime.Now;
-                    DateTime dateUTC = dateLocalTime1 - tsDiff;
-                    return dateUTC;
+                    return dateUTC - tsDiff;
                 }
             }
         }
