@@ -124,7 +124,7 @@ namespace MessagingService
         {
             SendResponseHeaders();
 
-            using OutlookSession myTaskSession = new OutlookSession();
+            using OutlookSession outlook = new OutlookSession();
 
             //Display HTML page
             string title = httpserv.HtmlPage.HtmlEncode(httpserv.Languages.getText("textmessaging"));
@@ -159,7 +159,7 @@ namespace MessagingService
             {
                 string recipient = request.AllParams["recipient"];
 
-                SmsAccount sa = myTaskSession.SmsAccount;
+                SmsAccount sa = outlook.SmsAccount;
                 SmsMessage smsToSend = new SmsMessage(recipient, body);
 
                 string reqDR = request.AllParams["RequestDeliveryReport"];
@@ -184,11 +184,11 @@ namespace MessagingService
                     else
                     { //search contact in outlook db
                         bool found = false;
-                        ContactFolder c = myTaskSession.Contacts;
-                        for (int i = 0; i < c.Items.Count; i++)
+                        ContactFolder contacts = outlook.Contacts;
+                        for (int i = 0; i < contacts.Items.Count; i++)
                         {
-                            Contact ctc = c.Items[i];
-                            if (ctc.MobileTelephoneNumber == recipient && ctc.FileAs == recipientName)
+                            Contact c = contacts.Items[i];
+                            if (c.MobileTelephoneNumber == recipient && c.FileAs == recipientName)
                             {
                                 found = true;
                                 break;
@@ -226,7 +226,7 @@ namespace MessagingService
                 string page = request.AllParams["page"];
                 if (page == "newmessage")
                 {
-                    displayNewMessageForm(myTaskSession);
+                    displayNewMessageForm(outlook);
                 }
                 else
                 {
