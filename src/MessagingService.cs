@@ -260,11 +260,11 @@ namespace MessagingService
 
             this.SendData("<h3>" + httpserv.Languages.getText("inbox") + " (" + httpserv.Languages.getText("messagecount").Replace("XX", totalRows.ToString()) + ") :</h3><div style=\"\">");
             
-            IntPtr ptr1;
+            IntPtr smsPtr;
             for (int i = 0; i < countmessages; i++)
             {
-                ptr1 = Marshal.ReadIntPtr(messages);
-                SMSMessage sms = (SMSMessage)Marshal.PtrToStructure(ptr1,typeof(SMSMessage));
+                smsPtr = Marshal.ReadIntPtr(messages);
+                SMSMessage sms = (SMSMessage)Marshal.PtrToStructure(smsPtr,typeof(SMSMessage));
 
                 string sender = Marshal.PtrToStringUni(sms.sender);
                 string subject = Marshal.PtrToStringUni(sms.subject);
