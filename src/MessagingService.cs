@@ -159,7 +159,6 @@ namespace MessagingService
             {
                 string recipient = request.AllParams["recipient"];
 
-                SmsAccount sa = outlook.SmsAccount;
                 SmsMessage smsToSend = new SmsMessage(recipient, body);
 
                 string reqDR = request.AllParams["RequestDeliveryReport"];

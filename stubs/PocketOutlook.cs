@@ -9,16 +9,11 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 {
     public class OutlookSession : IDisposable
     {
-        public SmsAccount SmsAccount = new SmsAccount();
         public ContactFolder Contacts = new ContactFolder();
 
         public void Dispose()
         {
         }
-    }
-
-    public class SmsAccount
-    {
     }
 
     public class Contact
